@@ -1,0 +1,444 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+
+namespace AU {
+	internal class ApplicationDeploymentProcess {
+		private ApplicationDeploymentProcessState state;
+		private Uri _manifestUri;
+		IEnumerator<DownloadEntry> downloads;
+		private EventHandler<ProgressReportEventArgs> m_DownloadProgressReport;
+		private EventHandler m_DownloadCompleted;
+		private System.ComponentModel.CancelEventHandler m_InstallReady;
+		private EventHandler<InstallReportEventArgs> m_InstallProgressReport;
+		private EventHandler m_InstallCompleted;
+
+		private string tempPath = "NewVersion";
+		private bool newUpdate = false;
+
+		internal ApplicationDeploymentProcess(string tempPath, UpdateInfo updateInfo, DeploymentManifest manifest, string manifestUrl) {
+			_manifestUri = new Uri(manifestUrl);
+			Initialize(tempPath, updateInfo, manifest);
+		}
+		#region Public Properties.
+		internal bool NewUpdate {
+			get {
+				return newUpdate;
+			}
+		}
+		internal int TotalDownloadingFiles {
+			get {
+				return state.Manifest.Downloads.Count;
+			}
+		}
+		internal bool IsDownloadCompleted {
+			get {
+				return state.DownloadedFiles.Count == state.Manifest.Downloads.Count;
+			}
+		}
+		#endregion
+
+		#region Public Functions.
+
+		internal void Run() {
+			downloads = state.Manifest.Downloads.GetEnumerator();
+			downloads.Reset();
+			DownloadNext();
+		}
+
+		//安装检查
+		private void InstallCheckActionCondition()
+		{
+			while (true) {
+				Process[] cashClientProcesses= Process.GetProcessesByName("CashClient");
+				bool isCashClientRunning = cashClientProcesses.Length > 0;
+				
+				if (isCashClientRunning)
+				{
+					string showMessage = "安装程序检查发现：\n" +
+						"收款小精灵 正在运行\n" +
+						"\n\n" +
+						"为了能系统升级成功，请您关闭正在运行的收款小精灵，然后重试\n";
+
+					bool isButtonCancelClik = MessageBox.Show(showMessage, "安装", MessageBoxButtons.RetryCancel)
+						== System.Windows.Forms.DialogResult.Cancel;
+
+					if (isButtonCancelClik)
+					{
+						throw new Exception("收款小精灵 正在运行");
+					}
+				}
+				else
+				{
+					break;
+				}
+			}
+		}
+		private void Install() {
+			bool success = true;
+			try {
+				InstallCheckActionCondition();
+
+				foreach (DownloadEntry download in state.Manifest.Downloads) {
+					if (m_InstallProgressReport != null) {
+						InstallReportEventArgs iea = new InstallReportEventArgs(download.TargetFilename,
+							 state.Manifest.Downloads.Count,
+							 state.DownloadedFiles.Count + 1);
+						m_InstallProgressReport(this, iea);
+					}
+					if (download.Ignore) {
+						File.Delete(GetDownloadTemporaryPath(download));
+					} else {
+						switch (download.InstallAction) {
+							case InstallAction.Copy:
+								CopyToInstallDirectory(GetDownloadTemporaryPath(download),
+									download.TargetPath,
+									true, download.InWindow);
+                                break;
+							case InstallAction.Unzip:
+								UnzipToInstallDirectory(GetDownloadTemporaryPath(download),
+									download.TargetPath, download.InWindow);
+								break;
+						}
+					}
+				}
+			} catch (Exception ex) {
+				if (m_InstallProgressReport != null) {
+					InstallReportEventArgs iea = new InstallReportEventArgs("",
+						state.Manifest.Downloads.Count,
+						state.DownloadedFiles.Count + 1, ex);
+					m_InstallProgressReport(this, iea);
+				}
+				success = false;
+			}
+			if (success) {
+				Program.Updated = true;
+				Program.Setting.AppSettings.Settings["targetVersion"].Value = state.UpdateInfo.Version;
+				Program.Setting.Save();
+
+				Directory.Delete(GetDownloadTemporaryPath(), true);
+				if (m_InstallCompleted != null)
+					m_InstallCompleted(this, EventArgs.Empty);
+			}else{
+				Program.Updated = false;
+			}
+		}
+
+		internal void SaveState() {
+			string file = Path.Combine(GetDownloadTemporaryPath(), "state.sav");
+			ApplicationDeploymentProcessState.Save(file, state);
+		}
+		internal void LoadState() {
+			string file = Path.Combine(GetDownloadTemporaryPath(), "state.sav");
+			if (File.Exists(file))
+				state = ApplicationDeploymentProcessState.Load(file);
+		}
+
+		private void Initialize(string tempPath, UpdateInfo updateInfo, DeploymentManifest manifest) {
+			this.tempPath = tempPath;
+			LoadState();
+			if (state == null || state.UpdateInfo == null || state.UpdateInfo.Version != updateInfo.Version) {
+				state = new ApplicationDeploymentProcessState(updateInfo, manifest);
+				newUpdate = true;
+			} else {
+				state.UpdateInfo = updateInfo;
+				state.Manifest = manifest;
+				newUpdate = false;
+			}
+			if (newUpdate) {
+				#region 删除之前下载的文件。
+				string Path = GetDownloadTemporaryPath();
+				if (Directory.Exists(Path)) {
+					try {
+						Directory.Delete(Path, true);
+					} catch (Exception) {
+					}
+				}
+				#endregion
+			}
+		}
+		private void CheckInstallDirectoryExists() {
+			string directoryName = GetInstallPath();
+			if (!Directory.Exists(directoryName)) {
+				Directory.CreateDirectory(directoryName);
+			}
+		}
+		private string GetInstallPath() {
+			string path = Program.CurrentPath;
+			path = Path.Combine(path, "");
+			return path;
+		}
+		private static void EnsureWithin(string basePath, string path) {
+			string baseFull = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);
+			string pathFull = Path.GetFullPath(string.IsNullOrEmpty(path) ? "." : path);
+			string prefix = baseFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			if (!string.Equals(pathFull, baseFull, StringComparison.OrdinalIgnoreCase)
+				&& !pathFull.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) {
+				throw new IOException("Path lies outside of its base directory: " + path);
+			}
+		}
+		private string GetDownloadTemporaryPath(DownloadEntry download) {
+			string rootPath = GetDownloadTemporaryPath();
+			string path = rootPath;
+			if (!string.IsNullOrEmpty(download.TargetPath)) {
+				path = Path.Combine(path, download.TargetPath);
+			}
+			string fileName = Path.GetFileName(Program.GetCorrectUrl(_manifestUri,download.Uri));
+			if (string.IsNullOrEmpty(fileName)) {
+				fileName = "";
+			}
+            {
+                int index = fileName.IndexOf("?");
+                if (index >= 0)
+                {
+                    fileName = fileName.Substring(0, index);
+                }
+            }
+			if (!string.IsNullOrEmpty(download.TargetFilename)) {
+				fileName = download.TargetFilename;
+			}
+			path = Path.Combine(path, fileName);
+			EnsureWithin(rootPath, path);
+			return path;
+		}
+		private string GetDownloadTemporaryPath() {
+			string path = Program.CurrentPath;
+			path = Path.Combine(path, tempPath);
+			return path;
+		}
+		private void DownloadNext() {
+			if (downloads.MoveNext()) {
+				DownloadEntry download = downloads.Current;
+				if (state.DownloadedFiles.Contains(Program.GetCorrectUrl(_manifestUri,download.Uri))) {
+					DownloadNext();
+					return;
+				}
+				string path = GetDownloadTemporaryPath(download);
+				path = Path.GetDirectoryName(path);
+
+				if (!Directory.Exists(path)) {
+					Directory.CreateDirectory(path);
+				}
+				FileDownloader fileDownloader = new FileDownloader();
+				fileDownloader.Overwrite = false;
+				fileDownloader.DownloadFilename = download.TargetFilename;
+				fileDownloader.DownloadProgressChanged += new EventHandler<FileDownloadProgressChangedEventArgs>(fileDownloader_DownloadProgressChanged);
+				fileDownloader.DownloadCompleted += new EventHandler<FileDownloadCompletedEventArgs>(fileDownloader_DownloadCompleted);
+				fileDownloader.DownloadAsync(Program.GetCorrectUrl(_manifestUri,download.Uri), path);
+			} else {
+				if (m_DownloadCompleted != null)
+					m_DownloadCompleted(this, EventArgs.Empty);
+				if (m_InstallReady != null) {
+					System.ComponentModel.CancelEventArgs args = new System.ComponentModel.CancelEventArgs();
+					m_InstallReady(this, args);
+					if (!args.Cancel) {
+						Install();
+					}
+				} else Install();
+			}
+		}
+
+		void fileDownloader_DownloadCompleted(object sender, FileDownloadCompletedEventArgs e) {
+			if (!e.Canceled) {
+				if (e.Error != null) {
+					if (m_DownloadProgressReport != null) {
+						DownloadEntry current = downloads.Current;
+						ProgressReportEventArgs args = new ProgressReportEventArgs(current.TargetFilename,
+							state.Manifest.Downloads.Count,
+							state.DownloadedFiles.Count + 1, e.Error);
+						m_DownloadProgressReport(this, args);
+
+						if (args.Cancel) {
+							FileDownloader fd = sender as FileDownloader;
+							fd.DownloadAsyncCancel();
+							return;
+						}
+					}
+				}
+				{
+					DownloadEntry current = downloads.Current;
+					state.DownloadedFiles.Add(Program.GetCorrectUrl(_manifestUri,current.Uri));
+					SaveState();
+					DownloadNext();
+				}
+			}
+		}
+		void fileDownloader_DownloadProgressChanged(object sender, FileDownloadProgressChangedEventArgs e) {
+			DownloadEntry current = downloads.Current;
+			if (m_DownloadProgressReport != null) {
+				ProgressReportEventArgs args = new ProgressReportEventArgs(current.TargetFilename,
+					state.Manifest.Downloads.Count,
+					state.DownloadedFiles.Count + 1,
+					e.BytesReceived,
+					e.TotalBytesToReceive);
+				m_DownloadProgressReport(this, args);
+
+				if (args.Cancel) {
+					FileDownloader fd = sender as FileDownloader;
+					fd.DownloadAsyncCancel();
+				}
+			}
+		}
+
+		private void CopyToInstallDirectory(string filePath, string targetPath, bool deleteOldFile, bool bInSystem32) {
+			CheckInstallDirectoryExists();
+
+			string path = "";
+			if (bInSystem32)
+			{
+				path = System.Environment.SystemDirectory;
+			}
+			else
+			{
+				path = GetInstallPath();
+                if (!string.IsNullOrEmpty(targetPath))
+                {
+                    string installPath = path;
+                    path = Path.Combine(path, targetPath);
+                    EnsureWithin(installPath, path);
+                    if (!Directory.Exists(path))
+                    {
+                        Directory.CreateDirectory(path);
+                    }
+                }
+			}
+            string fullFileName = Path.Combine(path, Path.GetFileName(filePath));
+			if (File.Exists(fullFileName)) File.Delete(fullFileName);
+			File.Copy(filePath, fullFileName);
+			if (deleteOldFile) File.Delete(filePath);
+		}
+
+		private void UnzipToInstallDirectory(string filePath, string targetPath, bool bInSystem32) {
+			CheckInstallDirectoryExists();
+
+			string path = "";
+			if (bInSystem32)
+			{
+				path = System.Environment.SystemDirectory;
+			}
+			else
+			{
+				path = GetInstallPath();
+				if (!string.IsNullOrEmpty(targetPath))
+				{
+					string installPath = path;
+					path = Path.Combine(path, targetPath);
+					EnsureWithin(installPath, path);
+					if (!Directory.Exists(path))
+					{
+						Directory.CreateDirectory(path);
+					}
+				}
+			}
+			ZipHelp.UnZip(filePath, path, 65536);
+			File.Delete(filePath);
+		}
+
+		#endregion
+
+		#region Public Events.
+		internal event EventHandler<ProgressReportEventArgs> DownloadProgressReport {
+			add {
+				EventHandler<ProgressReportEventArgs> eventHandler = m_DownloadProgressReport;
+				EventHandler<ProgressReportEventArgs> eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler<ProgressReportEventArgs> value2 = (EventHandler<ProgressReportEventArgs>)System.Delegate.Combine(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressReportEventArgs>>(ref m_DownloadProgressReport, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+			remove {
+				EventHandler<ProgressReportEventArgs> eventHandler = m_DownloadProgressReport;
+				EventHandler<ProgressReportEventArgs> eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler<ProgressReportEventArgs> value2 = (EventHandler<ProgressReportEventArgs>)System.Delegate.Remove(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressReportEventArgs>>(ref m_DownloadProgressReport, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+		}
+		internal event EventHandler DownloadCompleted {
+			add {
+				EventHandler eventHandler = m_DownloadCompleted;
+				EventHandler eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)System.Delegate.Combine(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_DownloadCompleted, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+			remove {
+				EventHandler eventHandler = m_DownloadCompleted;
+				EventHandler eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)System.Delegate.Remove(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_DownloadCompleted, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+		}
+		internal event System.ComponentModel.CancelEventHandler InstallReady {
+			add {
+				System.ComponentModel.CancelEventHandler eventHandler = m_InstallReady;
+				System.ComponentModel.CancelEventHandler eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					System.ComponentModel.CancelEventHandler value2 = (System.ComponentModel.CancelEventHandler)System.Delegate.Combine(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<System.ComponentModel.CancelEventHandler>(ref m_InstallReady, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+			remove {
+				System.ComponentModel.CancelEventHandler eventHandler = m_InstallReady;
+				System.ComponentModel.CancelEventHandler eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					System.ComponentModel.CancelEventHandler value2 = (System.ComponentModel.CancelEventHandler)System.Delegate.Remove(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<System.ComponentModel.CancelEventHandler>(ref m_InstallReady, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+		}
+		internal event EventHandler<InstallReportEventArgs> InstallProgressReport {
+			add {
+				EventHandler<InstallReportEventArgs> eventHandler = m_InstallProgressReport;
+				EventHandler<InstallReportEventArgs> eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler<InstallReportEventArgs> value2 = (EventHandler<InstallReportEventArgs>)System.Delegate.Combine(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<InstallReportEventArgs>>(ref m_InstallProgressReport, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+			remove {
+				EventHandler<InstallReportEventArgs> eventHandler = m_InstallProgressReport;
+				EventHandler<InstallReportEventArgs> eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler<InstallReportEventArgs> value2 = (EventHandler<InstallReportEventArgs>)System.Delegate.Remove(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<InstallReportEventArgs>>(ref m_InstallProgressReport, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+		}
+		internal event EventHandler InstallCompleted {
+			add {
+				EventHandler eventHandler = m_InstallCompleted;
+				EventHandler eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)System.Delegate.Combine(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_InstallCompleted, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+			remove {
+				EventHandler eventHandler = m_InstallCompleted;
+				EventHandler eventHandler2;
+				do {
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)System.Delegate.Remove(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_InstallCompleted, value2, eventHandler2);
+				} while (eventHandler != eventHandler2);
+			}
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,7 @@
+namespace AU {
+	internal class Constants {
+		internal const string TargetVersionConfigKey = "targetVersion";
+		internal const string AutoUpdateCheckIntervalConfigKey = "autoUpdateCheckInterval";
+		internal const string AutoUpdateServicUriCongigKey = "autoUpdateServiceUri";
+	}
+}
