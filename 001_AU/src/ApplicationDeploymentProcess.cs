@@ -85,7 +85,7 @@ namespace AU {
 					if (m_InstallProgressReport != null) {
 						InstallReportEventArgs iea = new InstallReportEventArgs(download.TargetFilename,
 							 state.Manifest.Downloads.Count,
-							 state.DownloadedFiles.Count + 1);
+							 state.Manifest.Downloads.IndexOf(download) + 1);
 						m_InstallProgressReport(this, iea);
 					}
 					if (download.Ignore) {
@@ -97,7 +97,7 @@ namespace AU {
 									download.TargetPath,
 									true, download.InWindow);
                                 break;
-							case InstallAction.Unzip:
+							case InstallAction.UnzipCopy:
 								UnzipToInstallDirectory(GetDownloadTemporaryPath(download),
 									download.TargetPath, download.InWindow);
 								break;
