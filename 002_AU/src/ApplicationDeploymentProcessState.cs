@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -12,6 +13,8 @@ namespace AU
 	{
 		private string version;
 		private DeploymentManifest manifest;
+		private UpdateInfo updateInfo;
+		private List<string> downloadedFiles = new List<string>();
 		
 		/// <summary>
 		/// XmlSerializer needs this public parameterless constructor to rebuild the object on Load.
@@ -26,6 +29,12 @@ namespace AU
 			this.version = version;
 			this.manifest = manifest;
 		}
+
+		public ApplicationDeploymentProcessState(UpdateInfo updateInfo, DeploymentManifest manifest)
+			: this(updateInfo.Version, manifest)
+		{
+			this.updateInfo = updateInfo;
+		}
 		
 		public string Version
 		{
@@ -37,6 +46,34 @@ namespace AU
 			set
 			{
 				this.version = value;
+			}
+		}
+		
+		/// <summary>
+		/// Setting it sets Version to its version as well.
+		/// </summary>
+		public UpdateInfo UpdateInfo
+		{
+			get
+			{
+				return this.updateInfo;
+			}
+		
+			set
+			{
+				this.updateInfo = value;
+				this.version = value.Version;
+			}
+		}
+		
+		/// <summary>
+		/// URLs of the files already downloaded; get-only, XmlSerializer adds to this list on Load.
+		/// </summary>
+		public List<string> DownloadedFiles
+		{
+			get
+			{
+				return this.downloadedFiles;
 			}
 		}
 		
