@@ -270,10 +270,7 @@ namespace AU
         {
             get
             {
-                Process currentProcess = Process.GetCurrentProcess();
-                string CurrentPath = Path.GetDirectoryName(currentProcess.MainModule.FileName);
-
-                return CurrentPath;
+                return Application.StartupPath;
             }
         }
 
