@@ -1,0 +1,31 @@
+using System.IO;
+using System.Text;
+using AU;
+using ICSharpCode.SharpZipLib.Zip;
+using Xunit;
+
+public class ZipHelpTests
+{
+    [Fact]
+    public void UnZip_ExtractsEntriesAndSkipsOnesOutsideTheFolder()
+    {
+        string folder = UpdateServer.NewFolder();
+        string zip = Path.Combine(folder, "a.zip");
+        using (ZipOutputStream stream = new ZipOutputStream(File.Create(zip)))
+        {
+            foreach (string name in new[] { "one.txt", "../evil.txt" })
+            {
+                stream.PutNextEntry(new ZipEntry(name));
+                byte[] data = Encoding.UTF8.GetBytes("data of " + name);
+                stream.Write(data, 0, data.Length);
+            }
+        }
+        string target = Path.Combine(folder, "target");
+        Directory.CreateDirectory(target);
+
+        ZipHelp.UnZip(zip, target, 4096);
+
+        Assert.Equal("data of one.txt", File.ReadAllText(Path.Combine(target, "one.txt")));
+        Assert.False(File.Exists(Path.Combine(folder, "evil.txt")));
+    }
+}
