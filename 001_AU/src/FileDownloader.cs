@@ -87,17 +87,25 @@ namespace AU {
 				return;
 			}
 			using (HttpWebResponse resp = Program.HttpGet(url, 20000))
-			using (Stream input = resp.GetResponseStream())
-			using (FileStream output = new FileStream(file, FileMode.Create)) {
-				long total = resp.ContentLength;
-				long received = 0;
-				byte[] buffer = new byte[65536];
-				int size;
-				while ((size = input.Read(buffer, 0, buffer.Length)) > 0) {
-					if (worker != null && worker.CancellationPending) return;
-					output.Write(buffer, 0, size);
-					received += size;
-					if (worker != null) worker.ReportProgress(0, new long[] { received, total });
+			using (Stream input = resp.GetResponseStream()) {
+				try {
+					using (FileStream output = new FileStream(file, FileMode.Create)) {
+						long total = resp.ContentLength;
+						long received = 0;
+						byte[] buffer = new byte[65536];
+						int size;
+						while ((size = input.Read(buffer, 0, buffer.Length)) > 0) {
+							if (worker != null && worker.CancellationPending) return;
+							output.Write(buffer, 0, size);
+							received += size;
+							if (worker != null) worker.ReportProgress(0, new long[] { received, total });
+						}
+						if (total > 0 && received < total) throw new IOException("连接中断，文件没有下载完整: " + url);
+					}
+				} catch (Exception) {
+					// 不留下不完整的文件，否则下次续传会因为文件已经存在而失败
+					File.Delete(file);
+					throw;
 				}
 			}
 		}

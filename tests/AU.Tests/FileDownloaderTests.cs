@@ -1,4 +1,8 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using AU;
 using Xunit;
 
@@ -42,5 +46,29 @@ public class FileDownloaderTests
             Assert.IsType<IOException>(Download(noOverwrite, server.Url("files/Update.manifest"), folder).Error);
             Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "Update.manifest")));
         }
+    }
+
+    [Fact]
+    public void Download_CutOffLeavesNoPartialFile()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        new Thread(() =>
+        {
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                stream.Read(new byte[4096], 0, 4096);
+                byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\npart");
+                stream.Write(head, 0, head.Length);
+            }
+        }) { IsBackground = true }.Start();
+        string folder = UpdateServer.NewFolder();
+
+        FileDownloadCompletedEventArgs e = Download(new FileDownloader(), "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/a.bin", folder);
+
+        listener.Stop();
+        Assert.NotNull(e.Error);
+        Assert.False(File.Exists(e.Result));
     }
 }
