@@ -41,29 +41,35 @@ namespace AU
         /// <param name="BufferSize">缓冲区大小</param>
         public static void UnZip(string SrcFile, string DstFile, int BufferSize)
         {
-            FileStream SrcStream = new FileStream(SrcFile, FileMode.Open, FileAccess.Read);
-            ZipInputStream ZipStream = new ZipInputStream(SrcStream);
-            ZipEntry Entry;
-            string BasePath = Path.GetFullPath(DstFile + "\\");
-            while ((Entry = ZipStream.GetNextEntry()) != null)
+            using (FileStream SrcStream = new FileStream(SrcFile, FileMode.Open, FileAccess.Read))
+            using (ZipInputStream ZipStream = new ZipInputStream(SrcStream))
             {
-                string TargetPath = Path.GetFullPath(DstFile + "\\" + Entry.Name);
-                if (!TargetPath.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase))
+                ZipEntry Entry;
+                string BasePath = Path.GetFullPath(DstFile + "\\");
+                while ((Entry = ZipStream.GetNextEntry()) != null)
                 {
-                    continue;
+                    string TargetPath = Path.GetFullPath(DstFile + "\\" + Entry.Name);
+                    if (!TargetPath.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(TargetPath));
+                    if (Entry.IsDirectory)
+                    {
+                        continue;
+                    }
+                    using (FileStream DstStream = new FileStream(TargetPath, FileMode.Create, FileAccess.Write))
+                    {
+                        byte[] Buffer = new byte[BufferSize];
+                        int TempSize;
+                        do
+                        {
+                            TempSize = ZipStream.Read(Buffer, 0, Buffer.Length);
+                            DstStream.Write(Buffer, 0, TempSize);
+                        } while (TempSize > 0);
+                    }
                 }
-                FileStream DstStream = new FileStream(TargetPath, FileMode.Create, FileAccess.Write);
-                byte[] Buffer = new byte[BufferSize];
-                int TempSize;
-                do
-                {
-                    TempSize = ZipStream.Read(Buffer, 0, Buffer.Length);
-                    DstStream.Write(Buffer, 0, TempSize);
-                } while (TempSize > 0);
-                DstStream.Close();
             }
-            ZipStream.Close();
-            SrcStream.Close();
         }
     }
 }
