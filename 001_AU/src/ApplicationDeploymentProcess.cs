@@ -257,7 +257,7 @@ namespace AU {
 						}
 					}
 				}
-				{
+				if (e.Error == null) {
 					DownloadEntry current = downloads.Current;
 					state.DownloadedFiles.Add(Program.GetCorrectUrl(_manifestUri,current.Uri));
 					SaveState();
