@@ -78,14 +78,16 @@ namespace AU {
 		}
 		private void Install() {
 			bool success = true;
+			int currentFileNumber = 0;
 			try {
 				InstallCheckActionCondition();
 
 				foreach (DownloadEntry download in state.Manifest.Downloads) {
+					currentFileNumber = state.Manifest.Downloads.IndexOf(download) + 1;
 					if (m_InstallProgressReport != null) {
 						InstallReportEventArgs iea = new InstallReportEventArgs(download.TargetFilename,
 							 state.Manifest.Downloads.Count,
-							 state.Manifest.Downloads.IndexOf(download) + 1);
+							 currentFileNumber);
 						m_InstallProgressReport(this, iea);
 					}
 					if (download.Ignore) {
@@ -108,7 +110,7 @@ namespace AU {
 				if (m_InstallProgressReport != null) {
 					InstallReportEventArgs iea = new InstallReportEventArgs("",
 						state.Manifest.Downloads.Count,
-						state.DownloadedFiles.Count + 1, ex);
+						currentFileNumber, ex);
 					m_InstallProgressReport(this, iea);
 				}
 				success = false;
