@@ -224,7 +224,7 @@ namespace AU {
 					Directory.CreateDirectory(path);
 				}
 				FileDownloader fileDownloader = new FileDownloader();
-				fileDownloader.Overwrite = false;
+				fileDownloader.Overwrite = true;
 				fileDownloader.DownloadFilename = download.TargetFilename;
 				fileDownloader.DownloadProgressChanged += new EventHandler<FileDownloadProgressChangedEventArgs>(fileDownloader_DownloadProgressChanged);
 				fileDownloader.DownloadCompleted += new EventHandler<FileDownloadCompletedEventArgs>(fileDownloader_DownloadCompleted);

@@ -103,7 +103,7 @@ namespace AU {
 						if (total > 0 && received < total) throw new IOException("连接中断，文件没有下载完整: " + url);
 					}
 				} catch (Exception) {
-					// 不留下不完整的文件，否则下次续传会因为文件已经存在而失败
+					// 不留下不完整的文件
 					File.Delete(file);
 					throw;
 				}

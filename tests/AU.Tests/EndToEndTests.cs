@@ -103,7 +103,7 @@ public class EndToEndTests : IDisposable
     }
 
     [Fact]
-    public void StateOfSameVersion_ResumesWithoutFetchingDownloadedFileAgain()
+    public void StateOfSameVersion_ResumesFetchingOnlyFilesNotRecorded()
     {
         WriteConfig("Demo.exe.config", "1.0.0.0", server.Url("autoupdate.in"));
         ApplicationDeploymentProcessState state = new ApplicationDeploymentProcessState(
@@ -112,6 +112,8 @@ public class EndToEndTests : IDisposable
         state.DownloadedFiles.Add(server.Url("files/readme.txt"));
         ApplicationDeploymentProcessState.Save(Path.Combine(dir, "NewVersion/state.sav"), state);
         File.WriteAllText(Path.Combine(dir, "NewVersion/readme.txt"), "downloaded before");
+        Directory.CreateDirectory(Path.Combine(dir, "NewVersion/plugins"));
+        File.WriteAllText(Path.Combine(dir, "NewVersion/plugins/plug.txt"), "cut off, not recorded");
         server.Missing.Add("/files/readme.txt");
 
         Assert.Equal(100, RunAU(Path.Combine(dir, "Demo.exe"), "true"));
