@@ -61,7 +61,7 @@ namespace AU
             notifyIcon.BalloonTipTitle = "收款小精灵升级信息";
             notifyIcon.BalloonTipText = strMessage;
             notifyIcon.BalloonTipIcon = ToolTipIcon.Info;
-            notifyIcon.Text = strMessage;
+            notifyIcon.Text = strMessage.Length > 63 ? strMessage.Substring(0, 63) : strMessage;
         }
 
         internal void UpdateMessage(string strMessage)
@@ -332,7 +332,7 @@ namespace AU
 
         private bool IsServiceInstalled(DownloadEntry de)
         {
-            bool bInstall = true;
+            bool bInstall = false;
             string assemblyPath = GetServiceProviderPath(de);
             int iThrowError = 0;
             IntPtr hlib = IntPtr.Zero;
@@ -366,9 +366,9 @@ namespace AU
                     return bInstall;
                 }
 
-                if (fp(de.ServiceCode) == 0)
+                if (fp(de.ServiceCode) != 0)
                 {
-                    bInstall = false;
+                    bInstall = true;
                 }
             }
             catch (System.Exception e)
@@ -611,7 +611,8 @@ namespace AU
                         FileVersionInfo verVersionInfo = FileVersionInfo.GetVersionInfo(strOldMainPath);
 
                         if (newVersionInfo != null && verVersionInfo != null && newVersionInfo.FileVersion != null && verVersionInfo.FileVersion != null
-                        && newVersionInfo.FileVersion.CompareTo(verVersionInfo.FileVersion) <= 0)
+                        && new Version(newVersionInfo.FileMajorPart, newVersionInfo.FileMinorPart, newVersionInfo.FileBuildPart, newVersionInfo.FilePrivatePart)
+                        .CompareTo(new Version(verVersionInfo.FileMajorPart, verVersionInfo.FileMinorPart, verVersionInfo.FileBuildPart, verVersionInfo.FilePrivatePart)) <= 0)
                         {
                             // ignore
                             download.Ignore = true;

@@ -80,6 +80,34 @@ public class EndToEndTests : IDisposable
     }
 
     [Fact]
+    public void Install_NewerFileVersionUnderALongNameAndAServiceDllNotThereYet()
+    {
+        string site = UpdateServer.NewFolder();
+        Directory.CreateDirectory(Path.Combine(site, "files"));
+        File.Copy(UpdateServer.RepoPath("stubs/update-site/autoupdate.in"), Path.Combine(site, "autoupdate.in"));
+        File.Copy(UpdateServer.RepoPath("stubs/update-site/files/readme.txt"), Path.Combine(site, "files/readme.txt"));
+        // File versions 17.1300.x (new) and 2.9.3 (installed): older as text, newer as a version.
+        string bin = AppDomain.CurrentDomain.BaseDirectory;
+        File.Copy(Path.Combine(bin, "Microsoft.TestPlatform.CoreUtilities.dll"), Path.Combine(site, "files/lib.dll"));
+        string longName = "a-library-with-a-file-name-longer-than-the-tray-icon-text-may-be.dll";
+        File.Copy(Path.Combine(bin, "xunit.core.dll"), Path.Combine(dir, longName));
+        File.WriteAllText(Path.Combine(site, "files/Update.manifest"), "<DeploymentManifest><Downloads>"
+            + "<DownloadEntry><Uri>lib.dll</Uri><TargetFilename>" + longName + "</TargetFilename><CheckVersion>true</CheckVersion></DownloadEntry>"
+            + "<DownloadEntry><Uri>readme.txt</Uri><ServiceCode>1</ServiceCode><ServiceProvider>service.dll</ServiceProvider>"
+            + "<ServiceRebootSystem>true</ServiceRebootSystem></DownloadEntry></Downloads></DeploymentManifest>");
+        using (UpdateServer siteServer = new UpdateServer(site))
+        {
+            WriteConfig("Demo.exe.config", "1.0.0.0", siteServer.Url("autoupdate.in"));
+
+            Assert.Equal(100, RunAU(Path.Combine(dir, "Demo.exe")));
+        }
+
+        Assert.Equal(File.ReadAllBytes(Path.Combine(site, "files/lib.dll")), File.ReadAllBytes(Path.Combine(dir, longName)));
+        Assert.Equal(Site("files/readme.txt"), Read("readme.txt"));
+        Assert.Contains("value=\"1.1.0.0\"", Read("Demo.exe.config"));
+    }
+
+    [Fact]
     public void NoNewerVersion_DownloadsNothingAndDoesNotStartTarget()
     {
         WriteConfig("Demo.exe.config", "1.1.0.0", server.Url("autoupdate.in"));
