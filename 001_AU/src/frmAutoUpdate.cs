@@ -123,8 +123,8 @@ namespace AU
 
         private void Cancel()
         {
-            DialogResult result = MessageBox.Show("取消下载新版本",
-                "正在下载中，你想退出下载吗", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            DialogResult result = MessageBox.Show("正在下载中，你想退出下载吗",
+                "取消下载新版本", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (result == DialogResult.Yes)
             {
                 _cancelApproved = true;
