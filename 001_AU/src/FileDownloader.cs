@@ -83,10 +83,10 @@ namespace AU {
 				throw new IOException("文件已经存在: " + file);
 			}
 			if (downloadHtml) {
-				File.WriteAllText(file, Program.HttpGet(url, 20000, "utf-8"));
+				File.WriteAllText(file, Program.HttpGet(url, 20, "utf-8"));
 				return;
 			}
-			using (HttpWebResponse resp = Program.HttpGet(url, 20000))
+			using (HttpWebResponse resp = Program.HttpGet(url, 20))
 			using (Stream input = resp.GetResponseStream()) {
 				try {
 					using (FileStream output = new FileStream(file, FileMode.Create)) {

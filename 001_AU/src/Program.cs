@@ -392,7 +392,7 @@ namespace AU
                 //开始专业的升级服务
                 try
                 {
-                    responseXml = HttpGet(autoUpdateServiceUri, 20000, "utf-8");
+                    responseXml = HttpGet(autoUpdateServiceUri, 20, "utf-8");
                 }
                 catch (Exception ex)
                 {

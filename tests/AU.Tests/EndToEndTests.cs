@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using AU;
 using Xunit;
 
@@ -34,13 +36,18 @@ public class EndToEndTests : IDisposable
             + moreSettings + "</appSettings></configuration>");
     }
 
-    private int RunAU(params string[] args)
+    private Process StartAU(params string[] args)
     {
         ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "AU.exe") + "\" " + string.Join(" ", args));
         start.UseShellExecute = false;
         start.WorkingDirectory = dir;
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
-        using (Process au = Process.Start(start))
+        return Process.Start(start);
+    }
+
+    private int RunAU(params string[] args)
+    {
+        using (Process au = StartAU(args))
         {
             if (!au.WaitForExit(60000))
             {
@@ -105,6 +112,26 @@ public class EndToEndTests : IDisposable
         Assert.Equal(File.ReadAllBytes(Path.Combine(site, "files/lib.dll")), File.ReadAllBytes(Path.Combine(dir, longName)));
         Assert.Equal(Site("files/readme.txt"), Read("readme.txt"));
         Assert.Contains("value=\"1.1.0.0\"", Read("Demo.exe.config"));
+    }
+
+    [Fact]
+    public void UpdateServerNotAnswering_TimesOutWithMessageAndExitCode3()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        WriteConfig("Demo.exe.config", "1.0.0.0", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/autoupdate.in");
+        using (Process au = StartAU(Path.Combine(dir, "Demo.exe")))
+        {
+            // The listener accepts the connection and never answers; Return closes the "检查新版本出错" box.
+            bool exited = false;
+            for (int i = 0; i < 40 && !(exited = au.WaitForExit(1000)); i++)
+                Process.Start("xdotool", "key Return").WaitForExit();
+            if (!exited) au.Kill();
+            listener.Stop();
+
+            Assert.True(exited);
+            Assert.Equal(3, au.ExitCode);
+        }
     }
 
     [Fact]
