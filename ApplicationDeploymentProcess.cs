@@ -62,10 +62,10 @@ namespace AU {
 						"\n\n" +
 						"为了能系统升级成功，请您关闭正在运行的收款小精灵，然后重试\n";
 
-					bool isButtonCancelClik = MessageBox.Show(showMessage, "安装", MessageBoxButtons.RetryCancel)
+					bool isButtonCancelClick = MessageBox.Show(showMessage, "安装", MessageBoxButtons.RetryCancel)
 						== System.Windows.Forms.DialogResult.Cancel;
 
-					if (isButtonCancelClik)
+					if (isButtonCancelClick)
 					{
 						throw new Exception("收款小精灵 正在运行");
 					}
@@ -151,10 +151,10 @@ namespace AU {
 			}
 			if (newUpdate) {
 				#region 删除之前下载的文件。
-				string Path = GetDownloadTemporaryPath();
-				if (Directory.Exists(Path)) {
+				string path = GetDownloadTemporaryPath();
+				if (Directory.Exists(path)) {
 					try {
-						Directory.Delete(Path, true);
+						Directory.Delete(path, true);
 					} catch (Exception) {
 					}
 				}

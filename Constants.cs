@@ -2,6 +2,6 @@ namespace AU {
 	internal class Constants {
 		internal const string TargetVersionConfigKey = "targetVersion";
 		internal const string AutoUpdateCheckIntervalConfigKey = "autoUpdateCheckInterval";
-		internal const string AutoUpdateServicUriCongigKey = "autoUpdateServiceUri";
+		internal const string AutoUpdateServiceUriConfigKey = "autoUpdateServiceUri";
 	}
 }

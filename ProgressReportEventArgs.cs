@@ -13,7 +13,7 @@ namespace AU {
 		private Exception error = null;
 
         /// <summary>
-        /// Create a new instance of the ProgressRepoortEventArgs.
+        /// Create a new instance of the ProgressReportEventArgs.
         /// </summary>
 		internal ProgressReportEventArgs(string currentFileName, int allFilesCount, int currentFileNumber,
 			long bytesReceived, long totalBytesToReceive) {

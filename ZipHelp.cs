@@ -37,18 +37,18 @@ namespace AU
         /// 将zip文件解压缩
         /// </summary>
         /// <param name="SrcFile">源文件的路径</param>
-        /// <param name="DstFile">解压缩文件存放目录</param>
+        /// <param name="DstDirectory">解压缩文件存放目录</param>
         /// <param name="BufferSize">缓冲区大小</param>
-        public static void UnZip(string SrcFile, string DstFile, int BufferSize)
+        public static void UnZip(string SrcFile, string DstDirectory, int BufferSize)
         {
             using (FileStream SrcStream = new FileStream(SrcFile, FileMode.Open, FileAccess.Read))
             using (ZipInputStream ZipStream = new ZipInputStream(SrcStream))
             {
                 ZipEntry Entry;
-                string BasePath = Path.GetFullPath(DstFile + "\\");
+                string BasePath = Path.GetFullPath(DstDirectory + "\\");
                 while ((Entry = ZipStream.GetNextEntry()) != null)
                 {
-                    string TargetPath = Path.GetFullPath(DstFile + "\\" + Entry.Name);
+                    string TargetPath = Path.GetFullPath(DstDirectory + "\\" + Entry.Name);
                     if (!TargetPath.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;

@@ -217,11 +217,11 @@ namespace AU
             downloader.DownloadHtml = true;
             downloader.Overwrite = false;
             downloader.DownloadFilename = "Update.manifest";
-            downloader.DownloadCompleted += new EventHandler<FileDownloadCompletedEventArgs>(MinfestDownloader_DownloadCompleted);
+            downloader.DownloadCompleted += new EventHandler<FileDownloadCompletedEventArgs>(ManifestDownloader_DownloadCompleted);
             downloader.Download(url, path);
         }
 
-        private void MinfestDownloader_DownloadCompleted(object sender, FileDownloadCompletedEventArgs e)
+        private void ManifestDownloader_DownloadCompleted(object sender, FileDownloadCompletedEventArgs e)
         {
             string filename = e.Result;
             if (e.Error == null && File.Exists(filename))
@@ -233,7 +233,7 @@ namespace AU
                     return;
                 }
                 // can update right now
-                OnMinfestCompleted();
+                OnManifestCompleted();
             }
             else
             {
@@ -244,7 +244,7 @@ namespace AU
             }
         }
 
-        private void OnMinfestCompleted()
+        private void OnManifestCompleted()
         {
             if (CurrentManifest == null)
             {
@@ -608,11 +608,11 @@ namespace AU
                     if (File.Exists(strOldMainPath))
                     {
                         FileVersionInfo newVersionInfo = FileVersionInfo.GetVersionInfo(strNewMainPath);
-                        FileVersionInfo verVersionInfo = FileVersionInfo.GetVersionInfo(strOldMainPath);
+                        FileVersionInfo oldVersionInfo = FileVersionInfo.GetVersionInfo(strOldMainPath);
 
-                        if (newVersionInfo != null && verVersionInfo != null && newVersionInfo.FileVersion != null && verVersionInfo.FileVersion != null
+                        if (newVersionInfo != null && oldVersionInfo != null && newVersionInfo.FileVersion != null && oldVersionInfo.FileVersion != null
                         && new Version(newVersionInfo.FileMajorPart, newVersionInfo.FileMinorPart, newVersionInfo.FileBuildPart, newVersionInfo.FilePrivatePart)
-                        .CompareTo(new Version(verVersionInfo.FileMajorPart, verVersionInfo.FileMinorPart, verVersionInfo.FileBuildPart, verVersionInfo.FilePrivatePart)) <= 0)
+                        .CompareTo(new Version(oldVersionInfo.FileMajorPart, oldVersionInfo.FileMinorPart, oldVersionInfo.FileBuildPart, oldVersionInfo.FilePrivatePart)) <= 0)
                         {
                             // ignore
                             download.Ignore = true;
