@@ -9,7 +9,7 @@ namespace AU {
 		internal FileDownloadProgressChangedEventArgs(long bytesReceived, long totalBytesToReceive) {
 			this.bytesReceived = bytesReceived;
 			this.totalBytesToReceive = totalBytesToReceive;
-			this.progressPercentage = (int)(((double)bytesReceived / (double)totalBytesToReceive) * 100);
+			this.progressPercentage = (int)(((double)bytesReceived / totalBytesToReceive) * 100);
 		}
 
 		internal long BytesReceived {

@@ -162,14 +162,12 @@ namespace AU
             }
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(targetURL);
             SetProxyAuthenticate(req);
-            System.Net.Cache.HttpRequestCachePolicy NoCachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
-            req.CachePolicy = NoCachePolicy;
+            req.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
             req.Timeout = timeOut * 1000;
             req.KeepAlive = true;
             req.Method = "GET";
             req.UserAgent = "Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 5.1; Trident/4.0; .NET CLR 1.1.4322; .NET CLR 2.0.50727; .NET CLR 3.0.04506.30; .NET CLR 3.0.04506.648; .NET CLR 3.0.4506.2152; .NET CLR 3.5.30729; .NET4.0C; .NET4.0E)";
-            HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-            return resp;
+            return (HttpWebResponse)req.GetResponse();
         }
         /// <summary>
         /// 使用POST方法向远程主机发送数据，获得反馈网页内容
@@ -188,8 +186,7 @@ namespace AU
             }
             HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(targetURL);
             SetProxyAuthenticate(req);
-            System.Net.Cache.HttpRequestCachePolicy NoCachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
-            req.CachePolicy = NoCachePolicy;
+            req.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
             req.Timeout = timeOut * 1000;
             req.KeepAlive = true;
             req.Method = "POST";
@@ -201,9 +198,7 @@ namespace AU
             stream.Write(data, 0, data.Length);
             stream.Flush();
             stream.Close();
-            HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-
-            return resp;
+            return (HttpWebResponse)req.GetResponse();
         }
         /// <summary>
         /// 以GET方法读取网页内容,返回字符
@@ -384,10 +379,6 @@ namespace AU
 
                 string version = Setting.AppSettings.Settings["targetVersion"].Value;
                 string responseXml = "";
-
-                string sData = "";
-                sData = "version=" + HttpUtility.UrlEncode(version);
-                byte[] rdata = Encoding.UTF8.GetBytes(sData);
 
                 //开始专业的升级服务
                 try

@@ -102,7 +102,7 @@ namespace AU
             }
             else
             {
-                MessageBox.Show((IWin32Window)this, error.Message);
+                MessageBox.Show(this, error.Message);
                 _cancelApproved = true;
             }
 
@@ -334,7 +334,6 @@ namespace AU
         {
             bool bInstall = false;
             string assemblyPath = GetServiceProviderPath(de);
-            int iThrowError = 0;
             IntPtr hlib = IntPtr.Zero;
 
             if (assemblyPath == null)
@@ -345,9 +344,8 @@ namespace AU
             try
             {
                 hlib = Win32.LoadLibraryA(assemblyPath);
-                iThrowError = Marshal.GetLastWin32Error();
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return bInstall;
             }
@@ -359,8 +357,7 @@ namespace AU
 
             try
             {
-                IsServiceInstalledDelegate fp = null;
-                fp = (IsServiceInstalledDelegate)Win32.GetFunctionAddress(hlib, "IsServiceInstalled", typeof(IsServiceInstalledDelegate));
+                IsServiceInstalledDelegate fp = (IsServiceInstalledDelegate)Win32.GetFunctionAddress(hlib, "IsServiceInstalled", typeof(IsServiceInstalledDelegate));
                 if (fp == null)
                 {
                     return bInstall;
@@ -371,13 +368,12 @@ namespace AU
                     bInstall = true;
                 }
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
             }
             finally
             {
                 Win32.FreeLibrary(hlib);
-                hlib = IntPtr.Zero;
             }
 
             return bInstall;
@@ -395,7 +391,7 @@ namespace AU
             {
                 hlib = Win32.LoadLibraryA(assemblyPath);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
 
                 return;
@@ -408,18 +404,16 @@ namespace AU
 
             try
             {
-                RemoveServiceDelegate fp = null;
-                fp = (RemoveServiceDelegate)Win32.GetFunctionAddress(hlib, "RemoveService", typeof(RemoveServiceDelegate));
+                RemoveServiceDelegate fp = (RemoveServiceDelegate)Win32.GetFunctionAddress(hlib, "RemoveService", typeof(RemoveServiceDelegate));
                 if (fp != null)
                     fp(de.ServiceCode);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
             }
             finally
             {
                 Win32.FreeLibrary(hlib);
-                hlib = IntPtr.Zero;
             }
 
         }
@@ -437,7 +431,7 @@ namespace AU
             {
                 hlib = Win32.LoadLibraryA(assemblyPath);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
 
                 return;
@@ -450,18 +444,16 @@ namespace AU
 
             try
             {
-                InstallServiceDelegate fp = null;
-                fp = (InstallServiceDelegate)Win32.GetFunctionAddress(hlib, "InstallService", typeof(InstallServiceDelegate));
+                InstallServiceDelegate fp = (InstallServiceDelegate)Win32.GetFunctionAddress(hlib, "InstallService", typeof(InstallServiceDelegate));
                 if (fp != null)
                     fp(de.ServiceCode);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
             }
             finally
             {
                 Win32.FreeLibrary(hlib);
-                hlib = IntPtr.Zero;
             }
         }
 
@@ -655,7 +647,7 @@ namespace AU
             }
             else
             {
-                MessageBox.Show((IWin32Window)this, "安装错误!\r\n" + e.Error.Message, "出错");
+                MessageBox.Show(this, "安装错误!\r\n" + e.Error.Message, "出错");
                 userCanceled = true;
                 DownloadCompleted();
             }
