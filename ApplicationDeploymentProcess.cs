@@ -9,11 +9,11 @@ namespace AU {
 		private ApplicationDeploymentProcessState state;
 		private Uri _manifestUri;
 		IEnumerator<DownloadEntry> downloads;
-		private EventHandler<ProgressReportEventArgs> m_DownloadProgressReport;
-		private EventHandler m_DownloadCompleted;
-		private System.ComponentModel.CancelEventHandler m_InstallReady;
-		private EventHandler<InstallReportEventArgs> m_InstallProgressReport;
-		private EventHandler m_InstallCompleted;
+		internal event EventHandler<ProgressReportEventArgs> DownloadProgressReport;
+		internal event EventHandler DownloadCompleted;
+		internal event System.ComponentModel.CancelEventHandler InstallReady;
+		internal event EventHandler<InstallReportEventArgs> InstallProgressReport;
+		internal event EventHandler InstallCompleted;
 
 		private string tempPath = "NewVersion";
 		private bool newUpdate = false;
@@ -84,11 +84,11 @@ namespace AU {
 
 				foreach (DownloadEntry download in state.Manifest.Downloads) {
 					currentFileNumber = state.Manifest.Downloads.IndexOf(download) + 1;
-					if (m_InstallProgressReport != null) {
+					if (InstallProgressReport != null) {
 						InstallReportEventArgs iea = new InstallReportEventArgs(download.TargetFilename,
 							 state.Manifest.Downloads.Count,
 							 currentFileNumber);
-						m_InstallProgressReport(this, iea);
+						InstallProgressReport(this, iea);
 					}
 					if (download.Ignore) {
 						File.Delete(GetDownloadTemporaryPath(download));
@@ -107,11 +107,11 @@ namespace AU {
 					}
 				}
 			} catch (Exception ex) {
-				if (m_InstallProgressReport != null) {
+				if (InstallProgressReport != null) {
 					InstallReportEventArgs iea = new InstallReportEventArgs("",
 						state.Manifest.Downloads.Count,
 						currentFileNumber, ex);
-					m_InstallProgressReport(this, iea);
+					InstallProgressReport(this, iea);
 				}
 				success = false;
 			}
@@ -121,8 +121,8 @@ namespace AU {
 				Program.Setting.Save();
 
 				Directory.Delete(GetDownloadTemporaryPath(), true);
-				if (m_InstallCompleted != null)
-					m_InstallCompleted(this, EventArgs.Empty);
+				if (InstallCompleted != null)
+					InstallCompleted(this, EventArgs.Empty);
 			}else{
 				Program.Updated = false;
 			}
@@ -230,11 +230,11 @@ namespace AU {
 				fileDownloader.DownloadCompleted += new EventHandler<FileDownloadCompletedEventArgs>(fileDownloader_DownloadCompleted);
 				fileDownloader.DownloadAsync(Program.GetCorrectUrl(_manifestUri,download.Uri), path);
 			} else {
-				if (m_DownloadCompleted != null)
-					m_DownloadCompleted(this, EventArgs.Empty);
-				if (m_InstallReady != null) {
+				if (DownloadCompleted != null)
+					DownloadCompleted(this, EventArgs.Empty);
+				if (InstallReady != null) {
 					System.ComponentModel.CancelEventArgs args = new System.ComponentModel.CancelEventArgs();
-					m_InstallReady(this, args);
+					InstallReady(this, args);
 					if (!args.Cancel) {
 						Install();
 					}
@@ -245,12 +245,12 @@ namespace AU {
 		void fileDownloader_DownloadCompleted(object sender, FileDownloadCompletedEventArgs e) {
 			if (!e.Canceled) {
 				if (e.Error != null) {
-					if (m_DownloadProgressReport != null) {
+					if (DownloadProgressReport != null) {
 						DownloadEntry current = downloads.Current;
 						ProgressReportEventArgs args = new ProgressReportEventArgs(current.TargetFilename,
 							state.Manifest.Downloads.Count,
 							state.DownloadedFiles.Count + 1, e.Error);
-						m_DownloadProgressReport(this, args);
+						DownloadProgressReport(this, args);
 
 						if (args.Cancel) {
 							FileDownloader fd = sender as FileDownloader;
@@ -269,13 +269,13 @@ namespace AU {
 		}
 		void fileDownloader_DownloadProgressChanged(object sender, FileDownloadProgressChangedEventArgs e) {
 			DownloadEntry current = downloads.Current;
-			if (m_DownloadProgressReport != null) {
+			if (DownloadProgressReport != null) {
 				ProgressReportEventArgs args = new ProgressReportEventArgs(current.TargetFilename,
 					state.Manifest.Downloads.Count,
 					state.DownloadedFiles.Count + 1,
 					e.BytesReceived,
 					e.TotalBytesToReceive);
-				m_DownloadProgressReport(this, args);
+				DownloadProgressReport(this, args);
 
 				if (args.Cancel) {
 					FileDownloader fd = sender as FileDownloader;
@@ -338,109 +338,6 @@ namespace AU {
 			File.Delete(filePath);
 		}
 
-		#endregion
-
-		#region Public Events.
-		internal event EventHandler<ProgressReportEventArgs> DownloadProgressReport {
-			add {
-				EventHandler<ProgressReportEventArgs> eventHandler = m_DownloadProgressReport;
-				EventHandler<ProgressReportEventArgs> eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler<ProgressReportEventArgs> value2 = (EventHandler<ProgressReportEventArgs>)System.Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressReportEventArgs>>(ref m_DownloadProgressReport, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-			remove {
-				EventHandler<ProgressReportEventArgs> eventHandler = m_DownloadProgressReport;
-				EventHandler<ProgressReportEventArgs> eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler<ProgressReportEventArgs> value2 = (EventHandler<ProgressReportEventArgs>)System.Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ProgressReportEventArgs>>(ref m_DownloadProgressReport, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-		}
-		internal event EventHandler DownloadCompleted {
-			add {
-				EventHandler eventHandler = m_DownloadCompleted;
-				EventHandler eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)System.Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_DownloadCompleted, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-			remove {
-				EventHandler eventHandler = m_DownloadCompleted;
-				EventHandler eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)System.Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_DownloadCompleted, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-		}
-		internal event System.ComponentModel.CancelEventHandler InstallReady {
-			add {
-				System.ComponentModel.CancelEventHandler eventHandler = m_InstallReady;
-				System.ComponentModel.CancelEventHandler eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					System.ComponentModel.CancelEventHandler value2 = (System.ComponentModel.CancelEventHandler)System.Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<System.ComponentModel.CancelEventHandler>(ref m_InstallReady, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-			remove {
-				System.ComponentModel.CancelEventHandler eventHandler = m_InstallReady;
-				System.ComponentModel.CancelEventHandler eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					System.ComponentModel.CancelEventHandler value2 = (System.ComponentModel.CancelEventHandler)System.Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<System.ComponentModel.CancelEventHandler>(ref m_InstallReady, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-		}
-		internal event EventHandler<InstallReportEventArgs> InstallProgressReport {
-			add {
-				EventHandler<InstallReportEventArgs> eventHandler = m_InstallProgressReport;
-				EventHandler<InstallReportEventArgs> eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler<InstallReportEventArgs> value2 = (EventHandler<InstallReportEventArgs>)System.Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<InstallReportEventArgs>>(ref m_InstallProgressReport, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-			remove {
-				EventHandler<InstallReportEventArgs> eventHandler = m_InstallProgressReport;
-				EventHandler<InstallReportEventArgs> eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler<InstallReportEventArgs> value2 = (EventHandler<InstallReportEventArgs>)System.Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<InstallReportEventArgs>>(ref m_InstallProgressReport, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-		}
-		internal event EventHandler InstallCompleted {
-			add {
-				EventHandler eventHandler = m_InstallCompleted;
-				EventHandler eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)System.Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_InstallCompleted, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-			remove {
-				EventHandler eventHandler = m_InstallCompleted;
-				EventHandler eventHandler2;
-				do {
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)System.Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_InstallCompleted, value2, eventHandler2);
-				} while (eventHandler != eventHandler2);
-			}
-		}
 		#endregion
 	}
 }
