@@ -394,9 +394,8 @@ namespace AU
                 UPDATEURL = autoUpdateServiceUri;
                 //分析返回结果判断是否正常
                 UpdateInfo info = UpdateInfo.Load(responseXml);
-                #region [ 检查是否开始升级    ]
+                //检查是否开始升级
                 if (new System.Version(info.Version) > new System.Version(version))
-                #endregion
                 {
                     //启动自动刷新，判断是否升级已经完毕
                     string autostart = "";
