@@ -39,16 +39,16 @@ namespace AU
                 url = urlRoot.Scheme + "://" + urlRoot.Host + ":" + urlRoot.Port + url;
                 return url;
             }
-            string CurrentPath = urlRoot.AbsolutePath;
-            if (CurrentPath.LastIndexOf('/') > 0)
+            string urlFolder = urlRoot.AbsolutePath;
+            if (urlFolder.LastIndexOf('/') > 0)
             {
-                CurrentPath = CurrentPath.Substring(0, CurrentPath.LastIndexOf('/') + 1);
+                urlFolder = urlFolder.Substring(0, urlFolder.LastIndexOf('/') + 1);
             }
             else
             {
-                CurrentPath = "/";
+                urlFolder = "/";
             }
-            url = urlRoot.Scheme + "://" + urlRoot.Host + ":" + urlRoot.Port + CurrentPath + url;
+            url = urlRoot.Scheme + "://" + urlRoot.Host + ":" + urlRoot.Port + urlFolder + url;
             return url;
         }
         internal static bool CheckValidationResult(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
